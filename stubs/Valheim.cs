@@ -100,9 +100,9 @@ public class Player
     public bool IsMaterialKnown(string name) { return m_knownMaterial.Contains(name); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveRequirements(Recipe piece, bool discover, int qualityLevel, int amount)
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount)
     {
-        return piece.m_resources.All(requirement =>
+        return recipe.m_resources.All(requirement =>
             m_inventory.m_inventory.Where(item => item.m_shared.m_name == requirement.m_resItem.m_itemData.m_shared.m_name)
                 .Sum(item => item.m_stack) >=
             (qualityLevel <= 1 ? requirement.m_amount : requirement.m_amountPerLevel * (qualityLevel - 1)) * amount);
